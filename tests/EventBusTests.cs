@@ -109,6 +109,18 @@ public sealed class EventBusTests
     }
 
     [Fact]
+    public async Task AHandlerMayUnsubscribeDuringAPublish()
+    {
+        var calls = new List<string>();
+        var resolver = new ShrinkBusResolver();
+        IDisposable? self = null;
+        self = ShrinkGeneratedBinding.Subscribe<Ping>(resolver, Main, "", null, _ => self!.Dispose(), ShrinkEventPriority.Highest, 0, false);
+        resolver.Attach(new Shapes(calls));
+        await resolver.Resolve(Main).PublishAsync(new Ping("a"));
+        Assert.Equal(4, calls.Count);
+    }
+
+    [Fact]
     public async Task StaticSubscriberIsBoundWhenAResolverResolvesItsBus()
     {
         await new ShrinkBusResolver().Resolve(ShrinkBusKey.Parse("static")).PublishAsync(new Ping("static"));
