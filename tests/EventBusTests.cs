@@ -51,6 +51,13 @@ public sealed partial class Routed(List<string> calls)
     public void Plain(Ping ping) => calls.Add("plain");
 }
 
+[ShrinkEventSubscriber(DefaultBus = "main")]
+public sealed partial class Generic<T>(List<string> calls)
+{
+    [ShrinkSubscribe]
+    public void Handle(Ping ping) => calls.Add(typeof(T).Name);
+}
+
 [ShrinkEventSubscriber(DefaultBus = "static")]
 public static partial class StaticHandlers
 {
@@ -72,6 +79,16 @@ public sealed class EventBusTests
         resolver.Attach(new Shapes(calls));
         await resolver.Resolve(Main).PublishAsync(new Ping("a"));
         Assert.Equal(new[] { "legacy", "token", "value", "void" }, calls);
+    }
+
+    [Fact]
+    public async Task GenericSubscriberGetsEvents()
+    {
+        var calls = new List<string>();
+        var resolver = new ShrinkBusResolver();
+        resolver.Attach(new Generic<int>(calls));
+        await resolver.Resolve(Main).PublishAsync(new Ping("a"));
+        Assert.Equal(new[] { "Int32" }, calls);
     }
 
     [Fact]

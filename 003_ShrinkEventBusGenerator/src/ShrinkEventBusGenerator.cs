@@ -130,7 +130,9 @@ namespace ShrinkEventBus.Generator
                 : BuildSource(type, handlers, defaultBus);
             var hintName = type.ToDisplayString()
                 .Replace('.', '_')
-                .Replace('+', '_') + ".ShrinkEvents.g.cs";
+                .Replace('+', '_')
+                .Replace('<', '{')
+                .Replace('>', '}') + ".ShrinkEvents.g.cs";
             context.AddSource(hintName, SourceText.From(source, Encoding.UTF8));
         }
 
@@ -186,7 +188,7 @@ namespace ShrinkEventBus.Generator
 
             var accessor = type.DeclaredAccessibility == Accessibility.Public ? "public " :
                 type.DeclaredAccessibility == Accessibility.Internal ? "internal " : string.Empty;
-            builder.Append("    ").Append(accessor).Append("partial class ").Append(type.Name)
+            builder.Append("    ").Append(accessor).Append("partial class ").Append(type.ToDisplayString(SymbolDisplayFormat.MinimallyQualifiedFormat))
                 .AppendLine(" : global::ShrinkEventBus.IShrinkGeneratedSubscriber");
             builder.AppendLine("    {");
             builder.AppendLine("        global::System.IDisposable global::ShrinkEventBus.IShrinkGeneratedSubscriber.AttachGenerated(");
