@@ -143,7 +143,7 @@ namespace ShrinkEventBus.Generator
             out HandlerModel model)
         {
             model = default;
-            if (method.IsStatic != staticSubscriber || method.Parameters.Length == 0 || method.Parameters.Length > 1 && method.Parameters.Length > 2)
+            if (method.IsStatic != staticSubscriber || method.Parameters.Length == 0 || method.Parameters.Length > 2)
                 return false;
 
             var eventType = method.Parameters[0].Type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
